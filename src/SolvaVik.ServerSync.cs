@@ -205,7 +205,7 @@ namespace SolvaVik.ServerSync
                 bindingsReady = false;
                 observationReady = false;
                 schedulerFaulted = true;
-                if (harmony != null) harmony.UnpatchSelf();
+                if (harmony != null) harmony.UnpatchAll(PluginId);
                 Logger.LogError("[BRIDARIO] Initialization failed; this plugin's hooks were removed. " + ex);
             }
         }
@@ -547,7 +547,7 @@ namespace SolvaVik.ServerSync
             if (biomeWeather != null) biomeWeather.Restore();
             bindingsReady = false;
             observationReady = false;
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(PluginId);
             if (Current == this) Current = null;
         }
     }
@@ -615,4 +615,18 @@ namespace SolvaVik.ServerSync
         public static void Postfix(SendState __state, bool __result)
         { if (Plugin.Current != null) Plugin.Current.SendFinished(__state, __result); }
     }
+    /// <summary>
+    /// Carries the peer's stats and the send's Stopwatch start from SendHooks.Prefix to its
+    /// Postfix. A Start of 0 means nothing was measured.
+    /// </summary>
+    internal struct SendState
+    {
+        internal Plugin.PeerStats Stats;
+        internal long Start;
+    }
+    /// <summary>
+    /// Observe changes no sending decisions. BoundedScheduler lets AfterNativeCycle add rounds
+    /// while every gate of ExtraEnabled holds.
+    /// </summary>
+    public enum SyncMode { Observe, BoundedScheduler }
 }
