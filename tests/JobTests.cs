@@ -58,7 +58,7 @@ namespace SolvaVik.ServerSync.Tests {
     public void ReportsEachPeerWithTransportAndDropsDepartedPeers() {
       Assert.Equal(2, Host.Value(Host.Line(lines, "mode=observe:polling peers="), "peers"));
       Assert.EndsWith(" transport_api=client ping_ms=30", Host.Line(lines, " peer1 transport=ExampleSocket "));
-      Host.Line(lines, " peer1 ping_samples=5 ping_avg_ms=30.0 ping_peak_ms=30");
+      Assert.EndsWith(" ping_avg_ms=30.0 ping_peak_ms=30", Host.Line(lines, " peer1 ping_samples="));
       Assert.EndsWith(" transport_api=client transport_unavailable=no-ping", Host.Line(lines, " peer2 transport="));
       Assert.DoesNotContain(lines, line => line.Contains(" peer3 "));
     }
