@@ -15,7 +15,7 @@ using UnityEngine;
 
 namespace SolvaVik.ServerSync {
   internal sealed class BiomeWeatherPerformance {
-    private readonly BepInEx.Configuration.ConfigEntry<float> density;
+    private readonly ConfigEntry<float> density;
     private readonly FieldInfo activeWeatherParticles;
     private readonly ManualLogSource log;
     /// <summary>
