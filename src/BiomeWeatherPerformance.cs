@@ -74,10 +74,10 @@ namespace SolvaVik.ServerSync {
           if (biome == Heightmap.Biome.AshLands || biome == Heightmap.Biome.DeepNorth) {
             environment = env.GetCurrentEnvironment();
             if (environment != null && IsTargetWeather(biome, environment.m_name)) {
-              GameObject[] activeRoots = (GameObject[])activeWeatherParticles.GetValue(env);
+              GameObject[] currentRoots = (GameObject[])activeWeatherParticles.GetValue(env);
               // Reference comparison: roots are used only when EnvMan's active array is the very
               // array of the current environment.
-              if (activeRoots == environment.m_psystems) roots = activeRoots;
+              if (currentRoots == environment.m_psystems) roots = currentRoots;
             }
           }
         }
